@@ -86,7 +86,7 @@ namespace FetchAIP
             foreach (var worker in new[] { bwDownloader, bw })
             {
                 worker.ProgressChanged += (s, e) => progressBar.Value = e.ProgressPercentage;
-                worker.RunWorkerCompleted += (s, e) => lblStatus.Text = e.Error != null ? e.Error.Message : e.Result + " PDFs downloaded";
+                worker.RunWorkerCompleted += (s, e) => lblStatus.Text = e.Error != null ? e.Error.Message : e.Result + " PDF links processed";
             }
         }
 
