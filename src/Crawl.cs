@@ -49,8 +49,8 @@ namespace FetchAIP
                 doc.LoadHtml(newPage);
 
                 // SelectNodes returns null rather than an empty collection when the page has no
-                // links, so the loop below needs at least one link per page.
-                HtmlNodeCollection newDocCol = doc.DocumentNode.SelectNodes("//a[@href]");
+                // links, so an empty collection stands in for it.
+                HtmlNodeCollection newDocCol = doc.DocumentNode.SelectNodes("//a[@href]") ?? new HtmlNodeCollection(doc.DocumentNode);
 
                 foreach (HtmlNode item in newDocCol)
                 {

@@ -65,8 +65,8 @@ namespace FetchAIP
                     var caipHtmlDoc = new HtmlDocument();
                     caipHtmlDoc.LoadHtml(caipString);
 
-                    // Null when a page has no links, which the loop below does not handle.
-                    HtmlNodeCollection caipHtmlCol = caipHtmlDoc.DocumentNode.SelectNodes("//a[@href]");
+                    // SelectNodes gives null when a page has no links, so an empty collection stands in.
+                    HtmlNodeCollection caipHtmlCol = caipHtmlDoc.DocumentNode.SelectNodes("//a[@href]") ?? new HtmlNodeCollection(caipHtmlDoc.DocumentNode);
 
                     foreach (HtmlNode item in caipHtmlCol)
                     {
