@@ -24,8 +24,11 @@ namespace FetchAIP
                     break;
                 }
 
-                WebClient client = new WebClient();
-                var downloadedData = client.DownloadData(baseURL + item.FileURL);
+                byte[] downloadedData;
+                using (var client = new WebClient())
+                {
+                    downloadedData = client.DownloadData(baseURL + item.FileURL);
+                }
                 progress++;
 
                 // Index just after the first slash, so for "pdf/NZAA..." the aerodrome folder is

@@ -98,9 +98,12 @@ namespace FetchAIP
                 // looping through the array and downloading. 
                 foreach (var item in caipAipQueue)
                 {
-                    WebClient client = new WebClient();
+                    byte[] downloadedData;
 
-                    var downloadedData = client.DownloadData("http://www.aip.net.nz/" + item.FileURL);
+                    using (var client = new WebClient())
+                    {
+                        downloadedData = client.DownloadData("http://www.aip.net.nz/" + item.FileURL);
+                    }
                     
                     int indexOfSlash = item.FileURL.IndexOf("/") + 1;
 
