@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Linq;
 using System.Net;
 
 namespace FetchAIP
@@ -74,8 +73,7 @@ namespace FetchAIP
                 }
 
                 // Percentage of links handled so far, e.g. 3 of 12 gives 25.
-                var prog = (int)((((double)progress) / (double)pdfs.Count()) * 100);
-                bwDownloader.ReportProgress(prog);
+                bwDownloader.ReportProgress((int)((double)progress / pdfs.Count * 100));
             }
             return pdfs.Count;
         }

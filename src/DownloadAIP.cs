@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Text;
 using HtmlAgilityPack;
@@ -38,7 +37,6 @@ namespace FetchAIP
             // Starts at 1 so the outer loop runs at least once; after the first pass count holds
             // the link total.
             var count = 1;
-            var overall = 0;
             // Cancellation is only checked between passes, so a running crawl and download always
             // finish first. Once privcount reaches count the loop ends; if no links are found
             // count becomes 0 and it ends too.
@@ -93,8 +91,7 @@ namespace FetchAIP
                 }
 
                 // Reset each pass so progress is computed against this pass's link count.
-                count = caipAipQueue.Count();
-                overall = 0;
+                count = caipAipQueue.Count;
                 // looping through the array and downloading. 
                 foreach (var item in caipAipQueue)
                 {
@@ -144,8 +141,7 @@ namespace FetchAIP
 
                     privcount++;
                     // Percentage over all links, e.g. 5 of 20 gives 25.
-                    overall = (int)((((double)privcount) / (double)count) * 100);
-                    bw.ReportProgress(overall);
+                    bw.ReportProgress((int)((double)privcount / count * 100));
                 }
             }
             
