@@ -31,7 +31,7 @@ namespace FetchAIP
                 var current = queue.Dequeue();
                 // The check is on the raw URL string, so the same page written two ways is fetched
                 // twice.
-                if (crawledURL.Contains(current.PageURL)) { continue; };
+                if (crawledURL.Contains(current.PageURL)) { continue; }
                 crawledURL.Add(current.PageURL);
 
                 byte[] newAIPpage;

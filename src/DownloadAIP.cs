@@ -47,7 +47,7 @@ namespace FetchAIP
                 {
                     var current = queue.Dequeue();
                     // Quick and dirty. Was getting errors and didnt know why.
-                    if (crawledCAIPURL.Contains(current.PageURL)) { continue; };
+                    if (crawledCAIPURL.Contains(current.PageURL)) { continue; }
                     crawledCAIPURL.Add(current.PageURL);
 
                     byte[] caipPage;
