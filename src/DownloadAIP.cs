@@ -33,14 +33,14 @@ namespace FetchAIP
             var caipAipQueue = new List<pdfLinks>();
             List<string> crawledCAIPURL = new List<string>();
 
-            var privcount = 0;
+            var processed = 0;
             // Starts at 1 so the outer loop runs at least once; after the first pass count holds
             // the link total.
             var count = 1;
             // Cancellation is only checked between passes, so a running crawl and download always
-            // finish first. Once privcount reaches count the loop ends; if no links are found
+            // finish first. Once processed reaches count the loop ends; if no links are found
             // count becomes 0 and it ends too.
-            while (!bw.CancellationPending && privcount < count)
+            while (!bw.CancellationPending && processed < count)
             {
                 // move on crawling and queueing until done.
                 while (queue.Count > 0)
@@ -139,15 +139,15 @@ namespace FetchAIP
                         File.WriteAllBytes(filePath, downloadedData);
                     }
 
-                    privcount++;
+                    processed++;
                     // Percentage over all links, e.g. 5 of 20 gives 25.
-                    bw.ReportProgress((int)((double)privcount / count * 100));
+                    bw.ReportProgress((int)((double)processed / count * 100));
                 }
             }
             
             // Number of PDFs processed, including any not written because they resolved outside
             // their folder.
-            return privcount;
+            return processed;
         }
 
         private static bool IsInsideFolder(string folder, string path)
