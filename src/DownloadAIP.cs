@@ -30,7 +30,7 @@ namespace FetchAIP
             var queue = new Queue<subPages>(baseSubPages);
             // Collects links in a list, so the same PDF linked from several pages is downloaded
             // and written again each time.
-            var caipAipQueue = new List<pdfLinks>();
+            var caipAipList = new List<pdfLinks>();
             List<string> crawledCAIPURL = new List<string>();
 
             var processed = 0;
@@ -70,7 +70,7 @@ namespace FetchAIP
                     {
                         if (item.Attributes["href"].Value.Contains(".pdf"))
                         {
-                            caipAipQueue.Add(new pdfLinks
+                            caipAipList.Add(new pdfLinks
                             {
                                 FileName = item.InnerText,
                                 FileURL = item.Attributes["href"].Value.Trim().Replace("&#xD;&#xA;", string.Empty)
@@ -91,9 +91,9 @@ namespace FetchAIP
                 }
 
                 // Reset each pass so progress is computed against this pass's link count.
-                count = caipAipQueue.Count;
+                count = caipAipList.Count;
                 // looping through the array and downloading. 
-                foreach (var item in caipAipQueue)
+                foreach (var item in caipAipList)
                 {
                     byte[] downloadedData;
 
